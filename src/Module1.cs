@@ -1,0 +1,228 @@
+using vc_attributes;
+internal unsafe partial class Module1
+{
+
+	internal static void InitializeDao()
+	{
+		dao = YesNoMaybe.No;
+	}
+
+	internal static void InitializeDam()
+	{
+		dam = YesNoMaybe.Maybe;
+	}
+
+	internal static void InitializeDaf()
+	{
+		daf = AccessType.NoAccess;
+	}
+
+	internal static void InitializeDan()
+	{
+		dan = AccessType.Read;
+	}
+
+	internal static void InitializeDae()
+	{
+		dae = AccessType.Write;
+	}
+
+	internal static void InitializeDah()
+	{
+		dah = AccessType.ReadWrite;
+	}
+
+	/// <summary>
+	/// Compares n chars as unsigned 16-bit values; returns -1, 0 or 1 at the first difference, and
+	/// 0 when n is zero or negative.
+	/// </summary>
+	internal static int CompareChars(char* s1, char* s2, int n)
+	{
+		int result;
+		while (0 < n)
+		{
+			if (*s1 != *s2)
+			{
+				int num = ((*s1 >= *s2) ? 1 : (-1));
+				result = num;
+				return result;
+			}
+			s1++;
+			s2++;
+			n--;
+		}
+		result = 0;
+		return result;
+	}
+
+	/// <summary>
+	/// Ends are exclusive, so lengths are byte distances halved into char counts, e.g. a 10-byte
+	/// span gives 5 chars.
+	/// </summary>
+	internal static int _Wcscoll(char* _string1, char* _end1, char* _string2, char* _end2, _Collvec* ploc)
+	{
+		int num3 = (int)((int)_end1 - (int)_string1 >> 1);
+		int num4 = (int)((int)_end2 - (int)_string2 >> 1);
+		int result = 0;
+		// Without a locale argument, the handle comes from the current thread locale; a zero
+		// handle means plain ordinal comparison.
+		uint cp = ((ploc == null) ? (*((___lc_handle_func() + 1))) : (*(uint*)ploc));
+		if (cp == 0)
+		{
+			// Compare only the shorter length; on a tie there, the longer string sorts after.
+			int num = ((num3 >= num4) ? num4 : num3);
+			int num2 = CompareChars(_string1, _string2, num);
+			result = ((num2 == 0 && num3 != num4) ? ((num3 >= num4) ? 1 : (-1)) : num2);
+		}
+		else
+		{
+			// Flag 4096u is passed through to the string comparison; its result is 1, 2 or 3 for
+			// less, equal or greater, and 0 on failure.
+			result = __crtCompareStringW(null, cp, 4096u, _string1, num3, _string2, num4, (int)___lc_collate_cp_func());
+			if (0 == result)
+			{
+				*_errno() = 22;
+				// Failure is reported through errno 22 and int.MaxValue, which cannot come from a
+				// successful compare.
+				result = int.MaxValue;
+			}
+			else
+			{
+				// Shifts the 1..3 result to -1..1.
+				result -= 2;
+			}
+		}
+		return result;
+	}
+
+	internal static int _Wcscoll(ushort* _string1, ushort* _end1, ushort* _string2, ushort* _end2, _Collvec* ploc)
+	{
+		return _Wcscoll((char*)_string1, (char*)_end1, (char*)_string2, (char*)_end2, ploc);
+	}
+
+	internal static void InitializeDay()
+	{
+		day = YesNoMaybe.Yes;
+	}
+
+	internal static void InitializeDbd()
+	{
+		dbd = YesNoMaybe.No;
+	}
+
+	internal static void InitializeDbb()
+	{
+		dbb = YesNoMaybe.Maybe;
+	}
+
+	internal static void InitializeDau()
+	{
+		dau = AccessType.NoAccess;
+	}
+
+	internal static void InitializeDbc()
+	{
+		dbc = AccessType.Read;
+	}
+
+	internal static void InitializeDat()
+	{
+		dat = AccessType.Write;
+	}
+
+	internal static void InitializeDaw()
+	{
+		daw = AccessType.ReadWrite;
+	}
+
+	internal static uint _Wcsxfrm(ushort* _string1, ushort* _end1, ushort* _string2, ushort* _end2, _Collvec* ploc)
+	{
+		return _Wcsxfrm((char*)_string1, (char*)_end1, (char*)_string2, (char*)_end2, ploc);
+	}
+
+	internal static void InitializeDbm()
+	{
+		dbm = YesNoMaybe.Yes;
+	}
+
+	internal static void InitializeDbr()
+	{
+		dbr = YesNoMaybe.No;
+	}
+
+	internal static void InitializeDbp()
+	{
+		dbp = YesNoMaybe.Maybe;
+	}
+
+	internal static void InitializeDbi()
+	{
+		dbi = AccessType.NoAccess;
+	}
+
+	internal static void InitializeDbq()
+	{
+		dbq = AccessType.Read;
+	}
+
+	internal static void InitializeDbh()
+	{
+		dbh = AccessType.Write;
+	}
+
+	internal static void InitializeDbk()
+	{
+		dbk = AccessType.ReadWrite;
+	}
+
+	/// <summary>
+	/// Returns the length the transformed source needs; writes into the destination only when that
+	/// length fits, so callers must compare the result against their buffer size.
+	/// </summary>
+	internal static uint _Strxfrm(sbyte* _string1, sbyte* _end1, sbyte* _string2, sbyte* _end2, _Collvec* ploc)
+	{
+		uint num = (uint)((int)_end1 - (int)_string1);
+		uint num2 = (uint)((int)_end2 - (int)_string2);
+		uint num3 = uint.MaxValue;
+		uint cp;
+		uint num4;
+		if (ploc == null)
+		{
+			cp = *(uint*)(___lc_handle_func() + 1);
+			num4 = ___lc_collate_cp_func();
+		}
+		else
+		{
+			cp = *(uint*)ploc;
+			// Second field of the locale record holds the collation code page.
+			num4 = *(uint*)((byte*)ploc + 4);
+		}
+
+		if (cp == 0 && num4 == 0)
+		{
+			// With no locale and no code page the transform is an identity copy.
+			if (num2 <= num)
+			{
+				memcpy(_string1, _string2, num2);
+			}
+
+			num3 = num2;
+		}
+
+		else
+		{
+			// First call sizes the output only, passing a null buffer and zero length.
+			int num5 = __crtLCMapStringA(null, cp, 1024u, _string2, (int)num2, null, 0, (int)num4, 1);
+			if (0 != num5)
+			{
+				num3 = (uint)num5;
+				if (num5 <= (int)num)
+				{
+					__crtLCMapStringA(null, cp, 1024u, _string2, (int)num2, _string1, (int)num, (int)num4, 1);
+				}
+			}
+		}
+
+		return num3;
+	}
+}
