@@ -1,6 +1,19 @@
 using vc_attributes;
 internal unsafe partial class Module1
 {
+	internal static YesNoMaybe dao, dam, day, dbd, dbb, dbm, dbr, dbp;
+	internal static AccessType daf, dan, dae, dah, dau, dbc, dat, daw, dbi, dbq, dbh, dbk;
+
+	/// <summary>
+	/// Runs the constant initializers, as the module initializer does.
+	/// </summary>
+	static Module1()
+	{
+		InitializeDao(); InitializeDam(); InitializeDaf(); InitializeDan(); InitializeDae();
+		InitializeDah(); InitializeDay(); InitializeDbd(); InitializeDbb(); InitializeDau();
+		InitializeDbc(); InitializeDat(); InitializeDaw(); InitializeDbm(); InitializeDbr();
+		InitializeDbp(); InitializeDbi(); InitializeDbq(); InitializeDbh(); InitializeDbk();
+	}
 
 	internal static void InitializeDao()
 	{
@@ -133,6 +146,54 @@ internal unsafe partial class Module1
 	internal static void InitializeDaw()
 	{
 		daw = AccessType.ReadWrite;
+	}
+
+	/// <summary>
+	/// As _Strxfrm, with lengths in chars: returns the length the transformed source needs and
+	/// writes into the destination only when that length fits.
+	/// </summary>
+	internal static uint _Wcsxfrm(char* _string1, char* _end1, char* _string2, char* _end2, _Collvec* ploc)
+	{
+		uint num = (uint)((int)_end1 - (int)_string1 >> 1);
+		uint num2 = (uint)((int)_end2 - (int)_string2 >> 1);
+		uint num3 = uint.MaxValue;
+		uint cp;
+		uint num4;
+		if (ploc == null)
+		{
+			cp = *(uint*)(___lc_handle_func() + 1);
+			num4 = ___lc_collate_cp_func();
+		}
+		else
+		{
+			cp = *(uint*)ploc;
+			num4 = *(uint*)((byte*)ploc + 4);
+		}
+
+		if (cp == 0 && num4 == 0)
+		{
+			if (num2 <= num)
+			{
+				memcpy(_string1, _string2, num2 * 2);
+			}
+
+			num3 = num2;
+		}
+
+		else
+		{
+			int num5 = __crtLCMapStringW(null, cp, 1024u, _string2, (int)num2, null, 0);
+			if (0 != num5)
+			{
+				num3 = (uint)num5;
+				if (num5 <= (int)num)
+				{
+					__crtLCMapStringW(null, cp, 1024u, _string2, (int)num2, _string1, (int)num);
+				}
+			}
+		}
+
+		return num3;
 	}
 
 	internal static uint _Wcsxfrm(ushort* _string1, ushort* _end1, ushort* _string2, ushort* _end2, _Collvec* ploc)
