@@ -104,7 +104,6 @@ namespace FluxCapacitorCPUMeterWFA
                     base.Dispose(true);
                 }
             } else {
-                // Settings are saved only on the finalizer path, not on explicit Dispose.
                 try {
                     this.FCLSerial_Shutdown();
                 } finally {
@@ -114,6 +113,7 @@ namespace FluxCapacitorCPUMeterWFA
         }
 
         private void DisposeManagedResources() {
+            this.FCLSerial_Shutdown();
         }
 
         /// <summary>

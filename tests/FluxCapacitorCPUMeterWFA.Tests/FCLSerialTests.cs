@@ -40,7 +40,7 @@ public class FCLSerialTests
     }
 
     [Fact]
-    public void SavesTheSettingsWhenFinalized()
+    public void SavesTheSettingsWhenFinalizedOrDisposed()
     {
         Directory.Delete(Path.Combine(folder, "FluxCapacitorLink"));
         // Made on a thread of its own, so that no stack still points at it.
@@ -55,6 +55,11 @@ public class FCLSerialTests
             Assert.False(fcl.UseCPUActivity);
             Assert.Equal(99, fcl.CustomPulseSpeed);
             Assert.True(fcl.CustomRedLEDs);
+            fcl.CustomPulseSpeed = 5;
+        }
+        using (FCLSerial fcl = new FCLSerial())
+        {
+            Assert.Equal(5, fcl.CustomPulseSpeed);
         }
     }
 
