@@ -45,25 +45,28 @@ namespace FluxCapacitorCPUMeterWFA
             if (IO.File.Exists(filename)) {
                 file = new System.IO.StreamReader(filename);
                 if (file != null) {
-                    while (file.Peek() != -1) {
-                        line = file.ReadLine();
-                        // Each key is followed by one space, so the value starts at key length
-                        // plus one, e.g. "COMPort" is 7 chars and the value starts at 8.
-                        if (line.StartsWith("COMPort")) {
-                            this.comPort = line.Substring(8);
-                        } else if (line.StartsWith("UseCPUActivity")) {
-                            this.useCPUActivity = Boolean.Parse(line.Substring(15));
-                        } else if (line.StartsWith("UseMemoryFree")) {
-                            this.useMemoryFree = Boolean.Parse(line.Substring(14));
-                        } else if (line.StartsWith("CustomPulseSpeed")) {
-                            // Values above 255 wrap when cast to Byte; a malformed number or
-                            // boolean throws and aborts construction.
-                            this.customPulseSpeed = (Byte)Int32.Parse(line.Substring(17));
-                        } else if (line.StartsWith("CustomRedLEDs")) {
-                            this.customRedLEDs = Boolean.Parse(line.Substring(14));
+                    try {
+                        while (file.Peek() != -1) {
+                            line = file.ReadLine();
+                            // Each key is followed by one space, so the value starts at key length
+                            // plus one, e.g. "COMPort" is 7 chars and the value starts at 8.
+                            if (line.StartsWith("COMPort")) {
+                                this.comPort = line.Substring(8);
+                            } else if (line.StartsWith("UseCPUActivity")) {
+                                this.useCPUActivity = Boolean.Parse(line.Substring(15));
+                            } else if (line.StartsWith("UseMemoryFree")) {
+                                this.useMemoryFree = Boolean.Parse(line.Substring(14));
+                            } else if (line.StartsWith("CustomPulseSpeed")) {
+                                // Values above 255 wrap when cast to Byte; a malformed number or
+                                // boolean throws and aborts construction.
+                                this.customPulseSpeed = (Byte)Int32.Parse(line.Substring(17));
+                            } else if (line.StartsWith("CustomRedLEDs")) {
+                                this.customRedLEDs = Boolean.Parse(line.Substring(14));
+                            }
                         }
+                    } finally {
+                        file.Close();
                     }
-                    file.Close();
                 }
             }
 
