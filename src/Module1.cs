@@ -51,21 +51,17 @@ internal unsafe partial class Module1
 	/// </summary>
 	internal static int CompareChars(char* s1, char* s2, int n)
 	{
-		int result;
 		while (0 < n)
 		{
 			if (*s1 != *s2)
 			{
-				int num = ((*s1 >= *s2) ? 1 : (-1));
-				result = num;
-				return result;
+				return (*s1 >= *s2) ? 1 : (-1);
 			}
 			s1++;
 			s2++;
 			n--;
 		}
-		result = 0;
-		return result;
+		return 0;
 	}
 
 	/// <summary>
@@ -74,12 +70,12 @@ internal unsafe partial class Module1
 	/// </summary>
 	internal static int _Wcscoll(char* _string1, char* _end1, char* _string2, char* _end2, _Collvec* ploc)
 	{
-		int num3 = (int)((int)_end1 - (int)_string1 >> 1);
-		int num4 = (int)((int)_end2 - (int)_string2 >> 1);
+		int num3 = (int)_end1 - (int)_string1 >> 1;
+		int num4 = (int)_end2 - (int)_string2 >> 1;
 		int result = 0;
 		// Without a locale argument, the handle comes from the current thread locale; a zero
 		// handle means plain ordinal comparison.
-		uint cp = ((ploc == null) ? (*((___lc_handle_func() + 1))) : (*(uint*)ploc));
+		uint cp = ((ploc == null) ? (*(___lc_handle_func() + 1)) : (*(uint*)ploc));
 		if (cp == 0)
 		{
 			// Compare only the shorter length; on a tie there, the longer string sorts after.
@@ -161,7 +157,7 @@ internal unsafe partial class Module1
 		uint num4;
 		if (ploc == null)
 		{
-			cp = *(uint*)(___lc_handle_func() + 1);
+			cp = *(___lc_handle_func() + 1);
 			num4 = ___lc_collate_cp_func();
 		}
 		else
@@ -249,7 +245,7 @@ internal unsafe partial class Module1
 		uint num4;
 		if (ploc == null)
 		{
-			cp = *(uint*)(___lc_handle_func() + 1);
+			cp = *(___lc_handle_func() + 1);
 			num4 = ___lc_collate_cp_func();
 		}
 		else
