@@ -70,24 +70,24 @@ internal unsafe partial class Module1
 	/// </summary>
 	internal static int _Wcscoll(char* _string1, char* _end1, char* _string2, char* _end2, _Collvec* ploc)
 	{
-		int num3 = (int)_end1 - (int)_string1 >> 1;
-		int num4 = (int)_end2 - (int)_string2 >> 1;
+		int length1 = (int)_end1 - (int)_string1 >> 1;
+		int length2 = (int)_end2 - (int)_string2 >> 1;
 		int result = 0;
 		// Without a locale argument, the handle comes from the current thread locale; a zero
 		// handle means plain ordinal comparison.
-		uint cp = ((ploc == null) ? (*(___lc_handle_func() + 1)) : (*(uint*)ploc));
-		if (cp == 0)
+		uint handle = ((ploc == null) ? (*(___lc_handle_func() + 1)) : (*(uint*)ploc));
+		if (handle == 0)
 		{
 			// Compare only the shorter length; on a tie there, the longer string sorts after.
-			int num = ((num3 >= num4) ? num4 : num3);
-			int num2 = CompareChars(_string1, _string2, num);
-			result = ((num2 == 0 && num3 != num4) ? ((num3 >= num4) ? 1 : (-1)) : num2);
+			int shorter = ((length1 >= length2) ? length2 : length1);
+			int compared = CompareChars(_string1, _string2, shorter);
+			result = ((compared == 0 && length1 != length2) ? ((length1 >= length2) ? 1 : (-1)) : compared);
 		}
 		else
 		{
 			// Flag 4096u is passed through to the string comparison; its result is 1, 2 or 3 for
 			// less, equal or greater, and 0 on failure.
-			result = __crtCompareStringW(null, cp, 4096u, _string1, num3, _string2, num4, (int)___lc_collate_cp_func());
+			result = __crtCompareStringW(null, handle, 4096u, _string1, length1, _string2, length2, (int)___lc_collate_cp_func());
 			if (0 == result)
 			{
 				*_errno() = 22;
@@ -150,46 +150,46 @@ internal unsafe partial class Module1
 	/// </summary>
 	internal static uint _Wcsxfrm(char* _string1, char* _end1, char* _string2, char* _end2, _Collvec* ploc)
 	{
-		uint num = (uint)((int)_end1 - (int)_string1 >> 1);
-		uint num2 = (uint)((int)_end2 - (int)_string2 >> 1);
-		uint num3 = uint.MaxValue;
-		uint cp;
-		uint num4;
+		uint destLength = (uint)((int)_end1 - (int)_string1 >> 1);
+		uint sourceLength = (uint)((int)_end2 - (int)_string2 >> 1);
+		uint needed = uint.MaxValue;
+		uint handle;
+		uint codePage;
 		if (ploc == null)
 		{
-			cp = *(___lc_handle_func() + 1);
-			num4 = ___lc_collate_cp_func();
+			handle = *(___lc_handle_func() + 1);
+			codePage = ___lc_collate_cp_func();
 		}
 		else
 		{
-			cp = *(uint*)ploc;
-			num4 = *(uint*)((byte*)ploc + 4);
+			handle = *(uint*)ploc;
+			codePage = *(uint*)((byte*)ploc + 4);
 		}
 
-		if (cp == 0 && num4 == 0)
+		if (handle == 0 && codePage == 0)
 		{
-			if (num2 <= num)
+			if (sourceLength <= destLength)
 			{
-				memcpy(_string1, _string2, num2 * 2);
+				memcpy(_string1, _string2, sourceLength * 2);
 			}
 
-			num3 = num2;
+			needed = sourceLength;
 		}
 
 		else
 		{
-			int num5 = __crtLCMapStringW(null, cp, 1024u, _string2, (int)num2, null, 0);
-			if (0 != num5)
+			int keyLength = __crtLCMapStringW(null, handle, 1024u, _string2, (int)sourceLength, null, 0);
+			if (0 != keyLength)
 			{
-				num3 = (uint)num5;
-				if (num5 <= (int)num)
+				needed = (uint)keyLength;
+				if (keyLength <= (int)destLength)
 				{
-					__crtLCMapStringW(null, cp, 1024u, _string2, (int)num2, _string1, (int)num);
+					__crtLCMapStringW(null, handle, 1024u, _string2, (int)sourceLength, _string1, (int)destLength);
 				}
 			}
 		}
 
-		return num3;
+		return needed;
 	}
 
 	internal static uint _Wcsxfrm(ushort* _string1, ushort* _end1, ushort* _string2, ushort* _end2, _Collvec* ploc)
@@ -238,48 +238,48 @@ internal unsafe partial class Module1
 	/// </summary>
 	internal static uint _Strxfrm(sbyte* _string1, sbyte* _end1, sbyte* _string2, sbyte* _end2, _Collvec* ploc)
 	{
-		uint num = (uint)((int)_end1 - (int)_string1);
-		uint num2 = (uint)((int)_end2 - (int)_string2);
-		uint num3 = uint.MaxValue;
-		uint cp;
-		uint num4;
+		uint destLength = (uint)((int)_end1 - (int)_string1);
+		uint sourceLength = (uint)((int)_end2 - (int)_string2);
+		uint needed = uint.MaxValue;
+		uint handle;
+		uint codePage;
 		if (ploc == null)
 		{
-			cp = *(___lc_handle_func() + 1);
-			num4 = ___lc_collate_cp_func();
+			handle = *(___lc_handle_func() + 1);
+			codePage = ___lc_collate_cp_func();
 		}
 		else
 		{
-			cp = *(uint*)ploc;
+			handle = *(uint*)ploc;
 			// Second field of the locale record holds the collation code page.
-			num4 = *(uint*)((byte*)ploc + 4);
+			codePage = *(uint*)((byte*)ploc + 4);
 		}
 
-		if (cp == 0 && num4 == 0)
+		if (handle == 0 && codePage == 0)
 		{
 			// With no locale and no code page the transform is an identity copy.
-			if (num2 <= num)
+			if (sourceLength <= destLength)
 			{
-				memcpy(_string1, _string2, num2);
+				memcpy(_string1, _string2, sourceLength);
 			}
 
-			num3 = num2;
+			needed = sourceLength;
 		}
 
 		else
 		{
 			// First call sizes the output only, passing a null buffer and zero length.
-			int num5 = __crtLCMapStringA(null, cp, 1024u, _string2, (int)num2, null, 0, (int)num4, 1);
-			if (0 != num5)
+			int keyLength = __crtLCMapStringA(null, handle, 1024u, _string2, (int)sourceLength, null, 0, (int)codePage, 1);
+			if (0 != keyLength)
 			{
-				num3 = (uint)num5;
-				if (num5 <= (int)num)
+				needed = (uint)keyLength;
+				if (keyLength <= (int)destLength)
 				{
-					__crtLCMapStringA(null, cp, 1024u, _string2, (int)num2, _string1, (int)num, (int)num4, 1);
+					__crtLCMapStringA(null, handle, 1024u, _string2, (int)sourceLength, _string1, (int)destLength, (int)codePage, 1);
 				}
 			}
 		}
 
-		return num3;
+		return needed;
 	}
 }
