@@ -26,8 +26,6 @@ namespace FluxCapacitorCPUMeterWFA
             String line = null;
             IO.StreamReader file = null;
 
-            filename = null;
-
             this.comPort = "COM3";
             this.useCPUActivity = true;
             this.useMemoryFree = true;
@@ -151,9 +149,7 @@ namespace FluxCapacitorCPUMeterWFA
 
         private void DataReceivedHandler(Object sender, SerialDataReceivedEventArgs e)
         {
-            String data = null;
-            data = this.ReadExisting();
-            Debug.Write(data);
+            Debug.Write(this.ReadExisting());
         }
 
         public string COMPort {
@@ -254,7 +250,7 @@ namespace FluxCapacitorCPUMeterWFA
             {
                 this.memoryFree = value;
                 // Red LEDs come on below 20% free, e.g. 0.15 turns them red and 0.25 does not.
-                this.systemRedLEDs = (this.memoryFree < 0.2) ? true : false;
+                this.systemRedLEDs = this.memoryFree < 0.2;
                 this.SendUpdate();
             }
         }
@@ -269,7 +265,7 @@ namespace FluxCapacitorCPUMeterWFA
             {
                 this.cpuActivity = value;
                 // Speed falls as load rises: 0.0 gives 127, 0.5 gives 63, 1.0 gives 0.
-                this.systemPulseSpeed = (byte)((uint)(127 * (1 - this.cpuActivity)) & 255);
+                this.systemPulseSpeed = (byte)(uint)(127 * (1 - this.cpuActivity));
                 this.SendUpdate();
             }
         }
